@@ -96,7 +96,7 @@ namespace DrameVia
 					outlookContacts = new OutlookContacts2010();
 				}
 				Helper.LogDetails.LogMessage("Getting Contacts:");
-				List<Contact> contacts = outlookContacts.GetContacts("0", string.Empty);
+				List<Contact> contacts = outlookContacts.GetContacts("0", Helper.SearchAllFolders);
 			    foreach (Contact contact in contacts)
 			    {
 			        Helper.LogDetails.LogMessage("Contact: " + contact.FullName);
@@ -882,6 +882,7 @@ namespace DrameVia
 									';'
 								}));
 							}
+							this.SelectedOutlookContacts.Add(outlookContact);
 							return "0";
 						}
 					case Contacts.SyncAction.NewSYSPRO:

@@ -22,9 +22,9 @@ namespace DrameVia
         public static int ContactsRequiringResolve = 0;
 
         public static int ContactsInOutlook = 0;
-        public static int ContactsInBELMEVEL = 0;
+        public static int ContactsInSYSPRO = 0;
         public static int ContactsOutlookOnly = 0;
-        public static int ContactsBELMEVELOnly = 0;
+        public static int ContactsSYSPROOnly = 0;
         public static int ContactsInSynch = 0;
         public static int ContactsOutOfSynch = 0;
         public static int ContactsUnlinkedMultiple = 0;

@@ -5,6 +5,8 @@ namespace DrameVia
     using MAPI33.Helpers.Outlook;
     using MAPI33.MapiRestrictions;
     using MAPI33.MapiTypes;
+    using Helpers = MAPI33.Helpers;
+    using MapiTypes = MAPI33.MapiTypes;
     using System;
     using System.Collections.Generic;
     using System.Drawing;
@@ -460,13 +462,13 @@ namespace DrameVia
         /// With a null folder, the main folder is tried first, then each subfolder, and the search
         /// stops at the first folder where a link is made.
         /// </summary>
-        public bool LinkContactToBELMEVEL(string Fullname, string EmailAddress, System.Guid ContactId, string BELMEVELCompany, string OutlookFolder)
+        public bool LinkContactToSYSPRO(string Fullname, string EmailAddress, System.Guid ContactId, string SYSPROCompany, string OutlookFolder)
         {
             //Outlook Folder can be null if we do not want to filter the collection
             if (OutlookFolder == null)
             {
                 //Call and returned collection of contacts
-                bool resultMain = LinkContactToBELMEVELInternal(Fullname, EmailAddress, ContactId, BELMEVELCompany, string.Empty);
+                bool resultMain = LinkContactToSYSPROInternal(Fullname, EmailAddress, ContactId, SYSPROCompany, string.Empty);
                 if (resultMain) { return resultMain; };
 
                 //Loop through child folder and add contacts to collection
@@ -475,7 +477,7 @@ namespace DrameVia
                 //Loop through additional folders and add to collection
                 foreach (string folder in SubFolders)
                 {
-                    bool result = LinkContactToBELMEVELInternal(Fullname, EmailAddress, ContactId, BELMEVELCompany, folder);
+                    bool result = LinkContactToSYSPROInternal(Fullname, EmailAddress, ContactId, SYSPROCompany, folder);
                     if (result) { return result; };
                 }
 
@@ -485,7 +487,7 @@ namespace DrameVia
             else
             {
                 //Call and returned result
-                return LinkContactToBELMEVELInternal(Fullname, EmailAddress, ContactId, BELMEVELCompany, OutlookFolder);
+                return LinkContactToSYSPROInternal(Fullname, EmailAddress, ContactId, SYSPROCompany, OutlookFolder);
             }
         }
         /// <summary>
@@ -555,14 +557,14 @@ namespace DrameVia
         /// <summary>
         /// With a null folder, links are cleared in the main folder and every listed subfolder.
         /// </summary>
-        public void ClearBELMEVELContactLinks(string OutlookFolder)
+        public void ClearSYSPROContactLinks(string OutlookFolder)
         {
             //Outlook Folder can be null if we do not want to filter the collection
             if (OutlookFolder == null)
             {
 
                 //Filter check main folder
-                ClearBELMEVELContactLinksInternal(string.Empty);
+                ClearSYSPROContactLinksInternal(string.Empty);
 
                 //Loop through child folder and add contacts to collection
                 List<string> SubFolders = GetContactsFolders(false);
@@ -570,20 +572,20 @@ namespace DrameVia
                 //Loop through additional folders and clear filtering as required
                 foreach (string folder in SubFolders)
                 {
-                    ClearBELMEVELContactLinksInternal(folder);
+                    ClearSYSPROContactLinksInternal(folder);
                 }
             }
             else
             {
                 //Check folder is required
-                ClearBELMEVELContactLinksInternal(OutlookFolder);
+                ClearSYSPROContactLinksInternal(OutlookFolder);
             }
         }
 
 
         
         //Clear System Links
-        private void ClearBELMEVELContactLinksInternal(string OutlookFolder)
+        private void ClearSYSPROContactLinksInternal(string OutlookFolder)
         {
             IMAPISession mapiSession = null;
 
@@ -819,7 +821,7 @@ namespace DrameVia
                 }
             }
         }
-        private bool LinkContactToBELMEVELInternal(string Fullname, string EmailAddress, System.Guid ContactId, string BELMEVELCompany, string OutlookFolder)
+        private bool LinkContactToSYSPROInternal(string Fullname, string EmailAddress, System.Guid ContactId, string SYSPROCompany, string OutlookFolder)
         {
             //Initialize MAPI33 and Logon anonymously
             IMAPISession mapiSession = null;
@@ -853,7 +855,7 @@ namespace DrameVia
                             if (string.IsNullOrEmpty(OutlookFolder))
                             {
                                 //Update contacts from main folder
-                                return LinkContactInFolder(contactsFolder, Fullname, EmailAddress, ContactId, BELMEVELCompany);
+                                return LinkContactInFolder(contactsFolder, Fullname, EmailAddress, ContactId, SYSPROCompany);
                             }
                             else
                             {
@@ -870,7 +872,7 @@ namespace DrameVia
                                 using (subfolder)
                                 {
                                     //Check folder and update contact
-                                    return LinkContactInFolder(subfolder, Fullname, EmailAddress, ContactId, BELMEVELCompany);
+                                    return LinkContactInFolder(subfolder, Fullname, EmailAddress, ContactId, SYSPROCompany);
                                 }
                             }
                         }
@@ -1228,7 +1230,7 @@ namespace DrameVia
                                             if (UnlinkedContactsLookup[NewFolderContact.FullName].Count > 1)
                                             {
                                                 //Try to find a contact first with matching email using an email lookup                                        
-                                                bool FoundContact = LinkContactToBELMEVELMapi(NewFolderContact.FullName, NewFolderContact.Workemail, NewFolderContact.ContactId, NewFolderContact.BELMEVELCompany, contactsTable, folder);
+                                                bool FoundContact = LinkContactToSYSPROMapi(NewFolderContact.FullName, NewFolderContact.Workemail, NewFolderContact.ContactId, NewFolderContact.SYSPROCompany, contactsTable, folder);
 
                                                 //Add the Contact to the collection, we will ask what to do in the Synch process at a later stage                                
                                                 if (!FoundContact)
@@ -1239,7 +1241,7 @@ namespace DrameVia
                                             else
                                             {
                                                 //Link the contacts
-                                                LinkContactToBELMEVELMapi(NewFolderContact.FullName, null, NewFolderContact.ContactId, NewFolderContact.BELMEVELCompany, contactsTable, folder);
+                                                LinkContactToSYSPROMapi(NewFolderContact.FullName, null, NewFolderContact.ContactId, NewFolderContact.SYSPROCompany, contactsTable, folder);
                                             }
 
                                             //Update remaining properties
@@ -1255,7 +1257,7 @@ namespace DrameVia
                                 else
                                 {
                                     //Is a linked contact
-                                    if (SyncLinked == Contacts.SyncLinked.No)
+                                    if (SyncLinked == Contacts.SyncLinked.CMSToOverwriteOutlook)
                                     {
                                         UpdateContactMapi(NewFolderContact, contactsTable, folder);
                                     }
@@ -1299,7 +1301,7 @@ namespace DrameVia
                 throw ex;
             }
         }
-        private bool LinkContactInFolder(IMAPIFolder folder, string Fullname, string EmailAddress, System.Guid ContactId, string BELMEVELCompany)
+        private bool LinkContactInFolder(IMAPIFolder folder, string Fullname, string EmailAddress, System.Guid ContactId, string SYSPROCompany)
         {
             try
             {
@@ -1316,7 +1318,7 @@ namespace DrameVia
                         //Link the contact
                         if (success == Error.Success)
                         {
-                            if (LinkContactToBELMEVELMapi(Fullname, EmailAddress, ContactId, BELMEVELCompany, contactsTable, folder))
+                            if (LinkContactToSYSPROMapi(Fullname, EmailAddress, ContactId, SYSPROCompany, contactsTable, folder))
                             {
                                 ResultFirstPass = true;
                             }
@@ -1405,7 +1407,7 @@ namespace DrameVia
                                 else
                                 {
                                     //Check setting for Linked Contacts                                
-                                    if (SyncLinked == Contacts.SyncLinked.No)
+                                    if (SyncLinked == Contacts.SyncLinked.CMSToOverwriteOutlook)
                                     {
                                         //Contact exists in CMS linked to target Outlook folder and is to be updated                                
                                         UpdateContactMapi(NewFolderContact, contactsTable, folder);
@@ -1493,9 +1495,9 @@ namespace DrameVia
                                                 MapiTypes.Value[] vals = null;
                                                 // Only contacts with no company link, or linked to
                                                 // this company, are returned. For example, CompanyId
-                                                // 42 matches a User4 of "BELMEVELCompany: 42". A
+                                                // 42 matches a User4 of "SYSPROCompany: 42". A
                                                 // contact linked to another company is skipped.
-                                                if (string.IsNullOrEmpty(mapiContact.GeneralInfo.User4) || mapiContact.GeneralInfo.User4 == "BELMEVELCompany: " + CompanyId)
+                                                if (string.IsNullOrEmpty(mapiContact.GeneralInfo.User4) || mapiContact.GeneralInfo.User4 == "SYSPROCompany: " + CompanyId)
                                                 {
 
                                                     ///Get additional properties not available via OutlookCommon Object that are needed
@@ -1546,7 +1548,7 @@ namespace DrameVia
                     using (IMAPITable table = contactTable)
                     {
                         //Declare Properties to retrieve
-                        Value value = Value.Create(((Tags)(UserField3_Tag)), "BELMEVELContactId: " + ContactId);
+                        Value value = Value.Create(((Tags)(UserField3_Tag)), "SYSPROContactId: " + ContactId);
                         
                         //Find restriction on UserField3 for contact ContactId
                         Compare filterRestrictionContacts = new Compare((Tags)(UserField3_Tag), Compare.TYPES.EQ, value);
@@ -1720,11 +1722,11 @@ namespace DrameVia
                 throw new Exception(string.Format("Error adding Outlook contact with FullName \"{0}\": {1}", NewContact.FullName, ex.Message));
             }
         }
-        private bool LinkContactToBELMEVELMapi(string FullName, string EmailAddress, System.Guid ContactId, string BELMEVELCompany, IMAPITable table, IMAPIFolder folder)
+        private bool LinkContactToSYSPROMapi(string FullName, string EmailAddress, System.Guid ContactId, string SYSPROCompany, IMAPITable table, IMAPIFolder folder)
         {
             try
             {
-                Helper.LogDetails.LogMessage(string.Format("OutlookContacts.LinkContactToBELMEVELMapi - Method Started, Contact FullName: \"{0}\"", FullName));
+                Helper.LogDetails.LogMessage(string.Format("OutlookContacts.LinkContactToSYSPROMapi - Method Started, Contact FullName: \"{0}\"", FullName));
                 //Create a Restriction on the FullName column
                 MapiTypes.Value value = MapiTypes.Value.Create(Tags.PR_DISPLAY_NAME, FullName);
                 Compare filterRestrictionFullName = new Compare(Tags.PR_DISPLAY_NAME, Compare.TYPES.EQ, value);
@@ -1759,20 +1761,20 @@ namespace DrameVia
                             {
 
                                 //Update properties
-                                mapiContact.GeneralInfo.User3 = "BELMEVELContactId: " + ContactId.ToString();
-                                mapiContact.GeneralInfo.User4 = "BELMEVELCompany: " + BELMEVELCompany;
+                                mapiContact.GeneralInfo.User3 = "SYSPROContactId: " + ContactId.ToString();
+                                mapiContact.GeneralInfo.User4 = "SYSPROCompany: " + SYSPROCompany;
 
                                 //Update the values
                                 mapiContact.Set(ContactMessage);
 
                                 //Commit the changes
                                 ContactMessage.SaveChanges(MAPIProp.FLAGS.KEEP_OPEN_READWRITE);
-                                Helper.LogDetails.LogMessage("OutlookContacts.LinkContactToBELMEVELMapi - Link completed successfully");
+                                Helper.LogDetails.LogMessage("OutlookContacts.LinkContactToSYSPROMapi - Link completed successfully");
                                 return true;
                             }
                             else
                             {
-                                Helper.LogDetails.LogMessage(string.Format("OutlookContacts.LinkContactToBELMEVELMapi - No matching Email \"{0}\" and FullName \"{1}\" found. Link Failed.", EmailAddress, FullName));
+                                Helper.LogDetails.LogMessage(string.Format("OutlookContacts.LinkContactToSYSPROMapi - No matching Email \"{0}\" and FullName \"{1}\" found. Link Failed.", EmailAddress, FullName));
                             }
 
                         }
@@ -1782,10 +1784,10 @@ namespace DrameVia
                 {
                     // The format uses index 1, so the full name is logged and the email argument
                     // is ignored.
-                    Helper.LogDetails.LogMessage(string.Format("OutlookContacts.LinkContactToBELMEVELMapi - No matching FullName \"{1}\" found. Link Failed.", EmailAddress, FullName));
+                    Helper.LogDetails.LogMessage(string.Format("OutlookContacts.LinkContactToSYSPROMapi - No matching FullName \"{1}\" found. Link Failed.", EmailAddress, FullName));
                 }
 
-                Helper.LogDetails.LogMessage("OutlookContacts.LinkContactToBELMEVELMapi - Method Complete");
+                Helper.LogDetails.LogMessage("OutlookContacts.LinkContactToSYSPROMapi - Method Complete");
 
 
                 //Just in case we need to search without email
@@ -1794,7 +1796,7 @@ namespace DrameVia
                     // An email was given but the first pass did not link. The search runs once
                     // more on full name alone. The inner call gets an empty email, so it cannot
                     // recurse again and returns false if the name still does not match.
-                    return LinkContactToBELMEVELMapi(FullName, string.Empty, ContactId, BELMEVELCompany, table, folder);
+                    return LinkContactToSYSPROMapi(FullName, string.Empty, ContactId, SYSPROCompany, table, folder);
                 }
 
                 return false;
@@ -1934,15 +1936,15 @@ namespace DrameVia
                 // text is kept only as ContactIdDescription, not parsed into a Guid.
                 Contact NewContact = new Contact(Guid.Empty.ToString(), FullName, ContactLinkedStatus.OutlookOnly);
                 NewContact.ContactIdDescription = ContactId;
-                // With no company text, BELMEVELCompany is set to null. Otherwise only the
+                // With no company text, SYSPROCompany is set to null. Otherwise only the
                 // description is assigned.
                 if (string.IsNullOrEmpty(CompanyId))
                 {
-                    NewContact.BELMEVELCompany = null;
+                    NewContact.SYSPROCompany = null;
                 }
                 else
                 {
-                    NewContact.BELMEVELCompanyDescription = CompanyId;
+                    NewContact.SYSPROCompanyDescription = CompanyId;
                 }
 
                 //Map values to object
@@ -2152,7 +2154,7 @@ namespace DrameVia
 
                 //Comments
                 contactsCommon.GeneralInfo.User3 = NewContact.ContactIdDescription;
-                contactsCommon.GeneralInfo.User4 = NewContact.BELMEVELCompanyDescription;
+                contactsCommon.GeneralInfo.User4 = NewContact.SYSPROCompanyDescription;
                 contactsCommon.Notes = NewContact.Comment;
                 // Organizations must not be null here. The first organization also becomes
                 // Job.Company, and an empty list leaves Job.Company unchanged.

@@ -186,7 +186,7 @@ namespace DrameVia
         }
 
         /// <summary>
-        /// Unlinked contacts are always added. Linked ones are overwritten under OverWriteExisting,
+        /// Unlinked contacts are always added. Linked ones are overwritten under CMSToOverwriteOutlook,
         /// added again as a second item under AddNew, and skipped for any other SyncLinked value.
         /// </summary>
         public void AddNewContacts(List<Contact> NewContact, Dictionary<Guid, Contact> LinkedContactsLookup, Contacts.SyncLinked SyncLinked, string OutlookFolder)
@@ -217,7 +217,7 @@ namespace DrameVia
                     }
                     else
                     {
-                        if (SyncLinked == Contacts.SyncLinked.OverWriteExisting)
+                        if (SyncLinked == Contacts.SyncLinked.CMSToOverwriteOutlook)
                         {
                             FindAndUpdateOutlookContact(cnt, folder);
                         }
@@ -663,7 +663,7 @@ namespace DrameVia
         /// <summary>
         /// Unlinked contacts are processed only when UnlinkedContactsLookup is non-null; with a
         /// null lookup they are neither added nor linked. Linked contacts are overwritten only
-        /// under OverWriteExisting. The returned list holds contacts whose link by name and e-mail
+        /// under CMSToOverwriteOutlook. The returned list holds contacts whose link by name and e-mail
         /// failed.
         /// </summary>
         public List<Contact> UpdateContactsInternal(List<Contact> NewContact, Dictionary<Guid, Contact> LinkedContactsLookup, Dictionary<String, List<Contact>> UnlinkedContactsLookup, Contacts.SyncLinked SyncLinked, string OutlookFolder)
@@ -719,7 +719,7 @@ namespace DrameVia
                     }
                     else
                     {
-                        if (SyncLinked == Contacts.SyncLinked.OverWriteExisting)
+                        if (SyncLinked == Contacts.SyncLinked.CMSToOverwriteOutlook)
                         {
                             UpdateContactPrimitive(item, folder);
                         }
@@ -727,6 +727,52 @@ namespace DrameVia
                 }
                 Helper.LogDetails.LogMessage("OutlookContacts2010.UpdateContacts - Method Complete");
                 return requiringPrompt;
+            }
+            catch (System.Exception e)
+            {
+                throw e;
+            }
+            finally
+            {
+                if (app != null)
+                {
+                    Marshal.ReleaseComObject(app);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Removes the business-system link (User3 and User4) from every contact item in the folder
+        /// and saves each one.
+        /// </summary>
+        public void ClearSYSPROContactLinksInternal(string OutlookFolder)
+        {
+            Outlook.Application app = null;
+            try
+            {
+                Helper.LogDetails.LogMessage("OutlookContacts2010.ClearSYSPROContactLinks - Method Started");
+                app = new Outlook.Application();
+                Outlook.Folder folder = null;
+                if (string.IsNullOrEmpty(OutlookFolder))
+                {
+                    folder = (Outlook.Folder)app.Session.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderContacts);
+                }
+                else
+                {
+                    folder = (Outlook.Folder)app.Session.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderContacts).Folders[OutlookFolder];
+                }
+                foreach (object itemCur in folder.Items)
+                {
+                    if (itemCur is Outlook.ContactItem)
+                    {
+                        Outlook.ContactItem contItemCur = itemCur as Outlook.ContactItem;
+                        contItemCur.User3 = string.Empty;
+                        contItemCur.User4 = string.Empty;
+                        contItemCur.Save();
+                        Marshal.ReleaseComObject(contItemCur);
+                    }
+                }
+                Helper.LogDetails.LogMessage("OutlookContacts2010.ClearSYSPROContactLinks - Method Complete");
             }
             catch (System.Exception e)
             {
@@ -952,7 +998,7 @@ namespace DrameVia
                 }
                 outlookContactOut.Companies = listOfOrganisations;
                 outlookContactOut.User4 = ContactIn.SYSPROCompanyDescription;
-                outlookContactOut.WebPage = ContactIn.Website;
+                outlookContactOut.BusinessHomePage = ContactIn.Website;
                 outlookContactOut.Email1Address = ContactIn.Workemail;
                 outlookContactOut.BusinessFaxNumber = ContactIn.Workfaxnumber;
                 outlookContactOut.BusinessTelephoneNumber = ContactIn.Workphonenumber;

@@ -475,6 +475,7 @@ public class SYSPROContacts
                 sbBOXmlIn.Append("\t   <Column>CrmContact.LastChangedDate</Column>");
                 sbBOXmlIn.Append("\t   <Column>CrmContact.CreatedDate</Column>");
                 sbBOXmlIn.Append("\t   <Column>CrmContact.PreferredName</Column>");
+                sbBOXmlIn.Append("\t   <Column>CrmContact.ImagePath</Column>");
                 sbBOXmlIn.Append("\t   <Column>CrmEmail.Work.Email</Column>");
                 sbBOXmlIn.Append("\t   <Column>CrmAddress.WorkPhysical.Building</Column>");
                 sbBOXmlIn.Append("\t\t<Column>CrmAddress.WorkPhysical.Street</Column>");
