@@ -1379,7 +1379,7 @@ namespace DrameVia
         }
         /// <summary>
         /// Adds each business contact to the folder. A contact already in the linked lookup is
-        /// overwritten when the setting is No and added again as a separate contact when it is
+        /// overwritten when the setting is CMSToOverwriteOutlook and added again as a separate contact when it is
         /// AddNew. Any other setting leaves it out.
         /// </summary>
         private void AddContactsToFolder(IMAPIFolder folder, List<Contact> NewContact, Dictionary<System.Guid, Contact> LinkedContactsLookup, Contacts.SyncLinked SyncLinked)
