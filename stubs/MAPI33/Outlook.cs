@@ -303,7 +303,11 @@ namespace MAPI33.Helpers.Outlook
                 /// <summary>The number as stored: its text, or null when it has none.</summary>
                 internal string Text
                 {
-                    get { return ToString().Length == 0 ? null : ToString(); }
+                    get
+                    {
+                        string text = ToString();
+                        return text.Length == 0 ? null : text;
+                    }
                 }
 
                 public override string ToString()
