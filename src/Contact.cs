@@ -382,10 +382,11 @@ namespace DrameVia
             try
             {
                 int IndOfEmail = 0;
-                IndOfEmail = emailIn.LastIndexOfAny(new char[] { ' ', '(', '[' }) + 1;
+                // The address starts after the last space or bracket before the '@'.
+                IndOfEmail = emailIn.LastIndexOfAny(new char[] { ' ', '(', '[' }, emailIn.IndexOf("@")) + 1;
 
-                // Throws when there is no '@', because IndexOf returns -1 and the length goes
-                // negative. CompareEmails only calls this after checking both values contain '@'.
+                // Throws when there is no '@', because IndexOf returns -1. CompareEmails only
+                // calls this after checking both values contain '@'.
                 string startEmail = emailIn.Substring(IndOfEmail, emailIn.IndexOf("@") - IndOfEmail);
                 startEmail = startEmail.ToLower();
 

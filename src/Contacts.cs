@@ -364,6 +364,10 @@ namespace DrameVia
 				{
 					contactsFolder = xmlDocument.SelectSingleNode("//SyncContacts/ContactsFolder").InnerText;
 				}
+				if (xmlDocument.SelectSingleNode("//SyncContacts/UseMAPI") != null)
+				{
+					Helper.UseMAPI = bool.Parse(xmlDocument.SelectSingleNode("//SyncContacts/UseMAPI").InnerText);
+				}
 				IOutlookContacts outlookContacts = null;
 				if (Helper.UseMAPI)
 				{
@@ -378,10 +382,6 @@ namespace DrameVia
 					contactsFolder = string.Empty;
 				}
 				Helper.LogDetails.LogMessage("SyncExplicitContacts - GotFolder");
-				if (xmlDocument.SelectSingleNode("//SyncContacts/UseMAPI") != null)
-				{
-					Helper.UseMAPI = bool.Parse(xmlDocument.SelectSingleNode("//SyncContacts/UseMAPI").InnerText);
-				}
 				XmlNodeList syncItems = xmlDocument.SelectNodes("//SyncContacts/SyncItems/Item");
 				Helper.LogDetails.LogMessage("SyncExplicitContacts - Connecting to SYSPRO");
 				MainInstance = new SYSPROInstance(operatorCode, networkUserName, companyId, baseDirectory, clientServer, ipAddress, servParameter, port, impactIni, impwrkIni, includeDebug, organizations);
@@ -420,6 +420,7 @@ namespace DrameVia
 					if (string.IsNullOrEmpty(contactId) && string.IsNullOrEmpty(fullName))
 					{
 						this.WriteSyncExplicitResult(streamWriter, "SyncList Index " + itemIndex.ToString(), "", "", "", "", "7");
+						continue;
 					}
 					foreach (XmlNode values in syncItem.SelectNodes("Values"))
 					{
@@ -428,7 +429,7 @@ namespace DrameVia
 						string itemOrganizations = string.Empty;
 						if (syncItem.SelectSingleNode("Organizations") != null)
 						{
-							itemOrganizations = syncItem.SelectSingleNode("Organizations").InnerXml;
+							itemOrganizations = syncItem.SelectSingleNode("Organizations").InnerText;
 						}
 						Contacts.SyncAction syncAction = (Contacts.SyncAction)int.Parse(action);
 						string errorCode = "10";
@@ -445,20 +446,27 @@ namespace DrameVia
 								else
 								{
 									Contact contactExplicit = outlookContacts.GetContactExplicit(contactId, fullName, email, contactsFolder);
-									foreach (XmlNode valueNode in values.ChildNodes)
+									if (contactExplicit == null)
 									{
-										if (valueNode.Name != "Action")
-										{
-											string propertyValue = selectedContacts[0].GetNamedProperty(valueNode.Name);
-											if (!string.IsNullOrEmpty(valueNode.InnerText))
-											{
-												propertyValue = valueNode.InnerText;
-											}
-											contactExplicit.SetNamedProperty(valueNode.Name, propertyValue);
-										}
+										errorCode = "2";
 									}
-									errorCode = "0";
-									outlookContacts.UpdateContact(contactExplicit, contactsFolder);
+									else
+									{
+										foreach (XmlNode valueNode in values.ChildNodes)
+										{
+											if (valueNode.Name != "Action")
+											{
+												string propertyValue = selectedContacts[0].GetNamedProperty(valueNode.Name);
+												if (!string.IsNullOrEmpty(valueNode.InnerText))
+												{
+													propertyValue = valueNode.InnerText;
+												}
+												contactExplicit.SetNamedProperty(valueNode.Name, propertyValue);
+											}
+										}
+										errorCode = "0";
+										outlookContacts.UpdateContact(contactExplicit, contactsFolder);
+									}
 								}
 							}
 							this.WriteSyncExplicitResult(streamWriter, contactId, fullName, email, action, itemOrganizations, errorCode);
@@ -476,20 +484,27 @@ namespace DrameVia
 								else
 								{
 									Contact contactExplicit2 = outlookContacts.GetContactExplicit(contactId, fullName, email, contactsFolder);
-									foreach (XmlNode valueNode in values.ChildNodes)
+									if (contactExplicit2 == null)
 									{
-										if (valueNode.Name != "Action")
-										{
-											string propertyValue = contactExplicit2.GetNamedProperty(valueNode.Name);
-											if (!string.IsNullOrEmpty(valueNode.InnerText))
-											{
-												propertyValue = valueNode.InnerText;
-											}
-											selectedContacts2[0].SetNamedProperty(valueNode.Name, propertyValue);
-										}
+										errorCode = "2";
 									}
-									syspro.UpdateSYSPROContact(selectedContacts2[0]);
-									errorCode = "0";
+									else
+									{
+										foreach (XmlNode valueNode in values.ChildNodes)
+										{
+											if (valueNode.Name != "Action")
+											{
+												string propertyValue = contactExplicit2.GetNamedProperty(valueNode.Name);
+												if (!string.IsNullOrEmpty(valueNode.InnerText))
+												{
+													propertyValue = valueNode.InnerText;
+												}
+												selectedContacts2[0].SetNamedProperty(valueNode.Name, propertyValue);
+											}
+										}
+										syspro.UpdateSYSPROContact(selectedContacts2[0]);
+										errorCode = "0";
+									}
 								}
 							}
 							this.WriteSyncExplicitResult(streamWriter, contactId, fullName, email, action, itemOrganizations, errorCode);
@@ -518,7 +533,10 @@ namespace DrameVia
 							contact.ContactIdGuidSetter = syspro.AddNewContact(contact, organizationList, out sysproError);
 							contact.SYSPROError = sysproError;
 							outlookContacts.LinkContactToSYSPRO(contact.FullName, contact.Workemail, contact.ContactId, MainInstance.CompanyId, contactsFolder);
-							syspro.UpdateSYSPROContact(contact);
+							if (contact.ContactId != Guid.Empty)
+							{
+								syspro.UpdateSYSPROContact(contact);
+							}
 							this.WriteSyncExplicitResult(streamWriter, contact.ContactId.ToString(), contact.FullName, contact.Workemail, Contacts.SyncAction.AllToSYSPRO.ToString(), organizationsText, "0", contact.SYSPROError);
 						}
 						else
@@ -593,9 +611,12 @@ namespace DrameVia
 						outlookContact.SYSPROError = sysproError;
 						outlookContacts.LinkContactToSYSPRO(outlookContact.FullName, outlookContact.Workemail, outlookContact.ContactId, MainInstance.CompanyId, contactsFolder);
 						Contact outlookContactExplicit = outlookContacts.GetContactExplicit(outlookContact.ContactId.ToString(), outlookContact.FullName, outlookContact.Workemail, contactsFolder);
-						Contact sysproContact = syspro.GetSelectedContacts(outlookContact.FullName, outlookContact.Workemail, outlookContact.ContactId.ToString())[0];
-						outlookContactExplicit.SetNamedProperty("Organizations", Helper.MergeListToString(sysproContact.Organizations));
-						outlookContacts.UpdateContact(outlookContactExplicit, contactsFolder);
+						List<Contact> sysproContacts = syspro.GetSelectedContacts(outlookContact.FullName, outlookContact.Workemail, outlookContact.ContactId.ToString());
+						if (sysproContacts.Count > 0)
+						{
+							outlookContactExplicit.SetNamedProperty("Organizations", Helper.MergeListToString(sysproContacts[0].Organizations));
+							outlookContacts.UpdateContact(outlookContactExplicit, contactsFolder);
+						}
 						this.WriteSyncExplicitResult(streamWriter, outlookContact.ContactId.ToString(), outlookContact.FullName, outlookContact.Workemail, Contacts.SyncAction.NewSYSPRO.ToString(), Helper.MergeListToString(outlookContact.Organizations), "0", outlookContact.SYSPROError);
 					}
 					else
@@ -768,15 +789,17 @@ namespace DrameVia
 				{
 					outlookContacts = new OutlookContacts2010();
 				}
-				StreamWriter streamWriter = new StreamWriter(listFileName);
-				streamWriter.WriteLine("; Temp file from .NET user control");
-				streamWriter.WriteLine("; FolderName");
-				streamWriter.WriteLine("");
-				foreach (string value in outlookContacts.GetContactsFolders(true))
+				using (StreamWriter streamWriter = new StreamWriter(listFileName))
 				{
-					streamWriter.WriteLine(value);
+					streamWriter.WriteLine("; Temp file from .NET user control");
+					streamWriter.WriteLine("; FolderName");
+					streamWriter.WriteLine("");
+					foreach (string value in outlookContacts.GetContactsFolders(true))
+					{
+						streamWriter.WriteLine(value);
+					}
+					streamWriter.Close();
 				}
-				streamWriter.Close();
 				result = this.CreateOutput("Get Contacts Folders Completed", true);
 			}
 			catch (Exception ex)
@@ -823,7 +846,7 @@ namespace DrameVia
 				StringBuilder stringBuilder = new StringBuilder();
 				stringBuilder.Append("<ContactsResult>");
 				stringBuilder.Append(string.Format("<Successful>{0}</Successful>", Successful.ToString()));
-				stringBuilder.Append(string.Format("<Message>{0}</Message>", Message));
+				stringBuilder.Append(string.Format("<Message>{0}</Message>", System.Security.SecurityElement.Escape(Message)));
 				stringBuilder.Append("</ContactsResult>");
 				return stringBuilder.ToString();
 			}
@@ -875,6 +898,10 @@ namespace DrameVia
 								return "3";
 							}
 							Contact outlookContact = outlookContacts.GetContactExplicit(null, FullName, Email, ContactsFolder);
+							if (outlookContact == null)
+							{
+								return "2";
+							}
 							if (!string.IsNullOrEmpty(Organizations))
 							{
 								outlookContact.Organizations = new List<string>(Organizations.Split(new char[]
@@ -1009,14 +1036,14 @@ namespace DrameVia
 					    case ContactLinkedStatus.OutOfSynch:
 						{
 							Contacts.SyncLinked syncLinked = SyncLinked;
-							if (syncLinked != Contacts.SyncLinked.CMSToOverwriteOutlook)
+							if (syncLinked == Contacts.SyncLinked.OutlookToOverwriteCMS)
 							{
 								if (Contacts.SyncToCms.AllowSyncAll == SyncToCms && Contacts.SyncToCmsAllowChg.Allow == SyncToCmsAllowChg)
 								{
 									action = ContactAction.SyncToCMS;
 								}
 							}
-							else if (Contacts.SYSPROToOutlook.AllowSyncAll == SYSPROToOutlook || Contacts.SYSPROToOutlook.UseOrgList == SYSPROToOutlook)
+							else if (syncLinked == Contacts.SyncLinked.CMSToOverwriteOutlook && (Contacts.SYSPROToOutlook.AllowSyncAll == SYSPROToOutlook || Contacts.SYSPROToOutlook.UseOrgList == SYSPROToOutlook))
 							{
 								action = ContactAction.SyncToOutlook;
 							}
@@ -1434,7 +1461,7 @@ namespace DrameVia
 									Guid sysproContactId = this.SYSPROContactsList.Find((Contact item) => item.FullName == contact.FullName).ContactId;
 									if (!LinkedContactsLookup.ContainsKey(sysproContactId))
 									{
-										outlookContacts.LinkContactToSYSPRO(contact.FullName, null, sysproContactId, MainInstance.CompanyId, ContactsFolder);
+										contact.ContactId = outlookContacts.LinkContactToSYSPRO(contact.FullName, null, sysproContactId, MainInstance.CompanyId, ContactsFolder) ? sysproContactId : Guid.Empty;
 										if (contact.ContactId == Guid.Empty)
 										{
 											this.WriteContactToFile(contact, writer, "Resolve", "1");

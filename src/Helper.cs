@@ -88,6 +88,7 @@ namespace DrameVia
                 {
                     LogDetails.LogMessage("GetOutlookVersion - Not Null");
                     object OutlookVerObj = OutlookVersionKey.GetValue("");
+                    OutlookVersionKey.Close();
                     LogDetails.LogMessage("GetOutlookVersion - Version - " + (string)OutlookVerObj);
 
                     // Versions 14 and 15 match directly and switch to the Outlook interop library
@@ -225,6 +226,7 @@ namespace DrameVia
                     {
                         //Read the list separator value
                         object RegData = RegKey.GetValue("sList");
+                        RegKey.Close();
 
                         // An empty sList throws IndexOutOfRange and a missing value throws
                         // NullReference. Both are caught below and give ','.

@@ -427,7 +427,8 @@ namespace DrameVia
         }
         /// <summary>
         /// With a null folder, the whole list is evaluated against the main folder and then against
-        /// each subfolder. A contact may therefore be added or prompted once for every folder.
+        /// each subfolder. A contact may therefore be prompted once for every folder; one that no
+        /// folder holds is added to the main folder only.
         /// </summary>
         public List<Contact> UpdateContactsPrompt(List<Contact> NewContact, Dictionary<System.Guid, Contact> LinkedContactsLookup, Dictionary<string, List<Contact>> UnlinkedContactsLookup, string OutlookFolder)
         {
@@ -443,10 +444,13 @@ namespace DrameVia
                 //Loop through child folder and add contacts to collection
                 List<string> SubFolders = GetContactsFolders(false);
 
+                //Contacts that no folder holds were added to the main folder
+                List<Contact> FolderContacts = NewContact.FindAll(item => LinkedContactsLookup.ContainsKey(item.ContactId) || UnlinkedContactsLookup.ContainsKey(item.FullName));
+
                 //Loop through additional folders and add to collection
                 foreach (string folder in SubFolders)
                 {
-                    OutlookContacts.AddRange(UpdateContactsPromptInternal(NewContact, LinkedContactsLookup, UnlinkedContactsLookup, folder));
+                    OutlookContacts.AddRange(UpdateContactsPromptInternal(FolderContacts, LinkedContactsLookup, UnlinkedContactsLookup, folder));
                 }
 
                 //Return result
@@ -539,10 +543,13 @@ namespace DrameVia
                 //Loop through child folder and add contacts to collection
                 List<string> SubFolders = GetContactsFolders(false);
 
+                //Contacts that no folder holds were added to the main folder
+                List<Contact> FolderContacts = NewContact.FindAll(item => LinkedContactsLookup.ContainsKey(item.ContactId) || UnlinkedContactsLookup == null || UnlinkedContactsLookup.ContainsKey(item.FullName));
+
                 //Loop through additional folders and add to collection
                 foreach (string folder in SubFolders)
                 {
-                    OutlookContacts.AddRange(UpdateContactsInternal(NewContact, LinkedContactsLookup, UnlinkedContactsLookup,  SyncLinked, folder));
+                    OutlookContacts.AddRange(UpdateContactsInternal(FolderContacts, LinkedContactsLookup, UnlinkedContactsLookup,  SyncLinked, folder));
                 }
 
                 //Return result
@@ -1695,6 +1702,11 @@ namespace DrameVia
 
                     //Commit the values
                     mapiContact.Set(newContact);
+                    // The picture is written now: free its file and handles.
+                    if (mapiContact.GeneralInfo.Picture != null)
+                    {
+                        mapiContact.GeneralInfo.Picture.Dispose();
+                    }
 
 
                     ///Set additional properties not available via OutlookCommon Object that are needed
@@ -1737,8 +1749,8 @@ namespace DrameVia
                 //Query the value
                 table.QueryRows(1, 0, out Value[,] rows);
 
-                //Get contacts to update if any
-                if (rows.Length > 0)
+                //Get contacts to update if any (QueryRows yields null when no row matches)
+                if (rows != null && rows.Length > 0)
                 {
                     //Contact to update found
                     folder.OpenEntry(ENTRYID.Create(rows[0, 0]), Guid.Empty, MAPIContainer.FLAGS.MAPI_MODIFY, out MAPI.TYPE _, out IUnknown unknown);
@@ -1829,8 +1841,8 @@ namespace DrameVia
                 //Query the value
                 table.QueryRows(10, 0, out Value[,] rows);
 
-                //Get number of recodes updated
-                int iNoUpdated = rows.GetLength(0);
+                //Get number of recodes updated (QueryRows yields null when no row matches)
+                int iNoUpdated = rows == null ? 0 : rows.GetLength(0);
 
                 //Get contacts to update if any
                 for (int ii = 0; ii < iNoUpdated; ii++)
@@ -1852,6 +1864,11 @@ namespace DrameVia
 
                         //Commit the changes
                         mapiContact.Set(ContactMessage);
+                        // The picture is written now: free its file and handles.
+                        if (mapiContact.GeneralInfo.Picture != null)
+                        {
+                            mapiContact.GeneralInfo.Picture.Dispose();
+                        }
 
                         ///Set additional properties not available via OutlookCommon Object that are needed
                         //PR_HOME_ADDRESS_COUNTRY - HomePhysicalAddressCountry
@@ -2046,8 +2063,8 @@ namespace DrameVia
                 //Organizations
                 List<String> Organizations = new List<string>();
                 // The company list takes precedence. Job.Company is used only when the list is
-                // null, and an empty list blocks that fallback.
-                if (MAPIContact.Companies != null)
+                // null or empty.
+                if (MAPIContact.Companies != null && MAPIContact.Companies.Length > 0)
                 {
                     foreach (string organization in MAPIContact.Companies)
                     {
@@ -2245,7 +2262,7 @@ namespace DrameVia
                 }
                 else if(string.IsNullOrEmpty(GeneralInfo.LastName))
                 {
-                    FullName = GeneralInfo.Title + " " + GeneralInfo.FirstName + " " + GeneralInfo.MiddleName + GeneralInfo.NameSuffix;
+                    FullName = GeneralInfo.Title + " " + GeneralInfo.FirstName + " " + GeneralInfo.MiddleName + " " + GeneralInfo.NameSuffix;
                 }
                 else if (string.IsNullOrEmpty(GeneralInfo.FirstName))
                 {
@@ -2366,9 +2383,9 @@ namespace DrameVia
             }
         }
         /// <summary>
-        /// Re-parses a stored Outlook number from its own local number. That string is read before
-        /// the call clears the object. A null input returns null, which GetStringMAPIValue turns
-        /// into empty.
+        /// Re-parses a stored Outlook number from its whole text, country and city codes included.
+        /// That string is read before the call clears the object. A null input returns null, which
+        /// GetStringMAPIValue turns into empty.
         /// </summary>
         private OutlookContact.ContactPhoneNumbers.ContactPhoneNumber ConvertTelephoneNumberOutlook(OutlookContact.ContactPhoneNumbers.ContactPhoneNumber NumberToSet)
         {
@@ -2378,7 +2395,7 @@ namespace DrameVia
                 if (NumberToSet != null)
                 {
                     //Call converter and return
-                    return ConvertTelephoneNumberOutlook(NumberToSet, NumberToSet.LocalNumber);
+                    return ConvertTelephoneNumberOutlook(NumberToSet, NumberToSet.ToString());
                 }
 
                 return null;

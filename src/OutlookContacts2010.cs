@@ -247,8 +247,8 @@ namespace DrameVia
 
         /// <summary>
         /// With a null folder the default folder and each direct subfolder are processed in turn,
-        /// and their results are concatenated. Because adds happen per folder, a contact with no
-        /// name match is added once in each folder visited.
+        /// and their results are concatenated. A contact with no name match is added to the
+        /// default folder only.
         /// </summary>
         public List<Contact> UpdateContactsPrompt(List<Contact> NewContact, Dictionary<Guid, Contact> LinkedContactsLookup, Dictionary<String, List<Contact>> UnlinkedContactsLookup, string OutlookFolder)
         {
@@ -259,9 +259,10 @@ namespace DrameVia
                 {
                     List<Contact> lstContacts = new List<Contact>();
                     lstContacts.AddRange(UpdateContactsPromptInternal(NewContact, LinkedContactsLookup, UnlinkedContactsLookup, string.Empty));
+                    List<Contact> folderContacts = NewContact.FindAll(item => LinkedContactsLookup.ContainsKey(item.ContactId) || UnlinkedContactsLookup.ContainsKey(item.FullName));
                     foreach (String strFolder in GetContactsFolders(false))
                     {
-                        lstContacts.AddRange(UpdateContactsPromptInternal(NewContact, LinkedContactsLookup, UnlinkedContactsLookup, strFolder));
+                        lstContacts.AddRange(UpdateContactsPromptInternal(folderContacts, LinkedContactsLookup, UnlinkedContactsLookup, strFolder));
                     }
                     return lstContacts;
                 }
@@ -353,7 +354,8 @@ namespace DrameVia
 
         /// <summary>
         /// With a null folder every folder is processed and the results are concatenated. A contact
-        /// can therefore appear once per folder in which its link failed.
+        /// can therefore appear once per folder in which its link failed; one that no folder holds
+        /// is added to the default folder only.
         /// </summary>
         public List<Contact> UpdateContacts(List<Contact> NewContact, Dictionary<Guid, Contact> LinkedContactsLookup, Dictionary<String, List<Contact>> UnlinkedContactsLookup, Contacts.SyncLinked SyncLinked, string OutlookFolder)
         {
@@ -364,9 +366,10 @@ namespace DrameVia
                 {
                     List<Contact> lstContacts = new List<Contact>();
                     lstContacts.AddRange(UpdateContactsInternal(NewContact, LinkedContactsLookup, UnlinkedContactsLookup, SyncLinked, string.Empty));
+                    List<Contact> folderContacts = NewContact.FindAll(item => LinkedContactsLookup.ContainsKey(item.ContactId) || UnlinkedContactsLookup == null || UnlinkedContactsLookup.ContainsKey(item.FullName));
                     foreach (String strFolder in GetContactsFolders(false))
                     {
-                        lstContacts.AddRange(UpdateContactsInternal(NewContact, LinkedContactsLookup, UnlinkedContactsLookup, SyncLinked, strFolder));
+                        lstContacts.AddRange(UpdateContactsInternal(folderContacts, LinkedContactsLookup, UnlinkedContactsLookup, SyncLinked, strFolder));
                     }
                     return lstContacts;
                 }
@@ -407,16 +410,15 @@ namespace DrameVia
         }
 
         /// <summary>
-        /// Doubles both quote characters, so a value can sit inside a quoted Items.Find filter
-        /// without ending the literal early. For example, O'Brien becomes O''Brien and a value
-        /// holding "x" becomes ""x"". A null InputString throws here, so callers pass a non-null
-        /// name.
+        /// Doubles the single quote, so a value can sit inside a single-quoted Items.Find filter
+        /// without ending the literal early. For example, O'Brien becomes O''Brien; a double quote
+        /// stays as it is. A null InputString throws here, so callers pass a non-null name.
         /// </summary>
         private String ReplaceWithValidCharacters(string InputString)
         {
             try
             {
-                String strRetVal = InputString.Replace("'", "''").Replace("\"", "\"\"");
+                String strRetVal = InputString.Replace("'", "''");
 
                 return strRetVal;
             }
@@ -469,6 +471,7 @@ namespace DrameVia
                         {
                             lstRetVal.Add(this.CreateContactFromOutlook(contItemCur, app));
                         }
+                        Marshal.ReleaseComObject(contItemCur);
                     }
                 }
                 Helper.LogDetails.LogMessage("OutlookContacts2010.GetContacts - Method Complete");
@@ -868,6 +871,7 @@ namespace DrameVia
                     contItem.User3 = "SYSPROContactId: " + ContactId.ToString();
                     contItem.User4 = "SYSPROCompany: " + SYSPROCompany;
                     contItem.Save();
+                    Marshal.ReleaseComObject(contItem);
                     return true;
                 }
                 return false;
@@ -891,6 +895,7 @@ namespace DrameVia
                 {
                     UpdateOutlookContact(ContactIn, ref contMatch);
                     contMatch.Save();
+                    Marshal.ReleaseComObject(contMatch);
                 }
             }
             catch (System.Exception e)
@@ -948,14 +953,16 @@ namespace DrameVia
                     DateTime dtTempVal = DateTime.MinValue;
                     // The text is tried first as a French-culture date (day before month), then as
                     // exact yyyy-MM-dd, the format CreateContactFromOutlook writes. For example,
-                    // "03/04/1980" is read as 3 April 1980. If both parses fail, TryParseExact
-                    // leaves dtTempVal at DateTime.MinValue, and that value is what gets written
-                    // as the birthday.
+                    // "03/04/1980" is read as 3 April 1980. If both parses fail, the birthday is
+                    // left as it is.
                     if (!DateTime.TryParse(ContactIn.DateOfBirth, new CultureInfo("fr-FR"), DateTimeStyles.None, out dtTempVal))
                     {
                         DateTime.TryParseExact(ContactIn.DateOfBirth, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, DateTimeStyles.None, out dtTempVal);
                     }
-                    outlookContactOut.Birthday = dtTempVal;
+                    if (dtTempVal != DateTime.MinValue)
+                    {
+                        outlookContactOut.Birthday = dtTempVal;
+                    }
                 }
                 outlookContactOut.Department = ContactIn.Department;
                 // Gender must be non-null. Any value starting with F or f maps to female, M or m
@@ -1082,7 +1089,7 @@ namespace DrameVia
                     // parse in UpdateOutlookContact accepts.
                     if ((OutlookContactIn.Birthday != DateTime.MinValue) && (OutlookContactIn.Birthday.Year != 4501))
                     {//For some reason, a ridiculous value is returned when there is no birthday
-                        retVal.DateOfBirth = OutlookContactIn.Birthday.ToLocalTime().ToString("yyyy-MM-dd");
+                        retVal.DateOfBirth = OutlookContactIn.Birthday.ToString("yyyy-MM-dd");
                     }
                     else
                     {
@@ -1157,7 +1164,7 @@ namespace DrameVia
 
                     retVal.Website = OutlookContactIn.BusinessHomePage;
                     List<String> lstOrganizations = new List<string>();
-                    if (OutlookContactIn.Companies != null)
+                    if (!String.IsNullOrEmpty(OutlookContactIn.Companies))
                     {
                         Helper.LogDetails.LogMessage("Splitting Companies: " + OutlookContactIn.Companies);
                         String strCompanies = OutlookContactIn.Companies;
@@ -1171,12 +1178,10 @@ namespace DrameVia
                             lstOrganizations.Add(strCompanies.Substring(0, strCompanies.IndexOf(Helper.ListSeperator + " ")).Replace("#sep#", Helper.ListSeperator + " "));
                             strCompanies = strCompanies.Remove(0, (strCompanies.IndexOf(Helper.ListSeperator + " ") + 2));
                         }
-                        // The piece after the last separator is always added. An empty Companies
-                        // string therefore yields one empty organization rather than an empty
-                        // list.
+                        // The piece after the last separator is always added.
                         lstOrganizations.Add(strCompanies.Replace("#sep#", Helper.ListSeperator + " "));
                     }
-                    else if (OutlookContactIn.CompanyName != null)
+                    else if (!String.IsNullOrEmpty(OutlookContactIn.CompanyName))
                     {
                         lstOrganizations.Add(OutlookContactIn.CompanyName);
                     }
@@ -1187,7 +1192,7 @@ namespace DrameVia
                     // part, so two edits on the same local day give equal strings.
                     if ((OutlookContactIn.LastModificationTime != DateTime.MinValue) && (OutlookContactIn.LastModificationTime.Year != 4501))
                     {
-                        retVal.DateModified = OutlookContactIn.LastModificationTime.ToLocalTime().ToString("yyyy-MM-dd");
+                        retVal.DateModified = OutlookContactIn.LastModificationTime.ToString("yyyy-MM-dd");
                     }
                     else
                     {

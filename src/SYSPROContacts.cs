@@ -127,7 +127,7 @@ public class SYSPROContacts
                 sbBOXmlIn.Append("<Title>" + WrapinCData(ContactToAdd.Title) + "</Title>");
                 sbBOXmlIn.Append("<MiddleName>" + WrapinCData(ContactToAdd.MiddleName) + "</MiddleName>");
                 sbBOXmlIn.Append("<GovernmentId>" + WrapinCData(ContactToAdd.GovernmentId) + "</GovernmentId>");
-                sbBOXmlIn.Append("<PreferredName>" + ContactToAdd.PreferredName + "</PreferredName>");
+                sbBOXmlIn.Append("<PreferredName>" + WrapinCData(ContactToAdd.PreferredName) + "</PreferredName>");
                 sbBOXmlIn.Append("<Gender>" + ContactToAdd.Gender + "</Gender>");
                 // DateOfBirth is left out entirely when empty, rather than sent as an empty
                 // element. Readers map the "0000-00-00" date to empty, so a contact with no date
@@ -229,7 +229,7 @@ public class SYSPROContacts
                 sbBOXmlIn.Append("<Title>" + WrapinCData(ContactToAdd.Title) + "</Title>");
                 sbBOXmlIn.Append("<MiddleName>" + WrapinCData(ContactToAdd.MiddleName) + "</MiddleName>");
                 sbBOXmlIn.Append("<GovernmentId>" + WrapinCData(ContactToAdd.GovernmentId) + "</GovernmentId>");
-                sbBOXmlIn.Append("<PreferredName>" + ContactToAdd.PreferredName + "</PreferredName>");
+                sbBOXmlIn.Append("<PreferredName>" + WrapinCData(ContactToAdd.PreferredName) + "</PreferredName>");
                 sbBOXmlIn.Append("<Gender>" + ContactToAdd.Gender + "</Gender>");
                 if (!string.IsNullOrEmpty(ContactToAdd.DateOfBirth))
                     sbBOXmlIn.Append("<DateOfBirth>" + WrapinCData(ContactToAdd.DateOfBirth) + "</DateOfBirth>");

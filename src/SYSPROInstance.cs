@@ -307,6 +307,7 @@ namespace DrameVia
                             this.BaseDirInstance = value.Substring(7, 1);
                     }
                 }
+                rkApp.Close();
                 if (!KeyFound)
                     throw new InvalidProgramException("SYSPRO CMS Sync is unable to find a valid BaseDir entry in the registry.");
                 

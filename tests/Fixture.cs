@@ -94,7 +94,8 @@ namespace DrameVia.Tests
 
         /// <summary>
         /// Writes the settings file (example/settings.xml's nodes; Values as "Node=value" override
-        /// them, More is XML added at the end) and calls Method on a new Contacts control.
+        /// them, a bare "Node" leaves it out, More is XML added at the end) and calls Method on a
+        /// new Contacts control.
         /// </summary>
         public string Run(string Method, bool UseMapi, string More = "", params string[] Values)
         {
@@ -107,7 +108,10 @@ namespace DrameVia.Tests
                 { "SyncToCmsAllowNew", "0" }, { "SyncToCmsAllowChg", "0" }, { "SyncDuplicates", "1" }, { "SyncLinked", "0" }
             };
             foreach (string value in Values)
-                nodes[value.Split('=')[0]] = value.Split('=')[1];
+                if (value.Contains("="))
+                    nodes[value.Split('=')[0]] = value.Split('=')[1];
+                else
+                    nodes.Remove(value);
             new XElement("SyncContacts", nodes.Select(n => new XElement(n.Key, n.Value)), XElement.Parse("<x>" + More + "</x>").Elements()).Save(SettingsFile);
             using (Contacts contacts = new Contacts())
             {

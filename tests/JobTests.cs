@@ -47,11 +47,12 @@ namespace DrameVia.Tests
             using (Fixture f = new Fixture(Anna, Ben))
             {
                 f.Outlook("Anna Berg", Fixture.Link(1), Fixture.User4, "Companies=Bayside Bikes", "JobTitle=Buyer", "Email1Address=anna@bayside.example");
-                f.Outlook("Carla Diaz", "Companies=Bayside Bikes");
+                f.Outlook("Carla Diaz", "Companies=", "CompanyName=Bayside Bikes");
                 f.Run("CreateContactList", UseMapi);
                 Assert.Equal(new[] { "Anna Berg", "Ben Okafor", "Carla Diaz" }, f.Values("Contact"));
                 Assert.Equal(new[] { "InSynch", "CMSOnly", "OutlookOnly" }, f.Values("Status"));
                 Assert.Equal(new[] { "None", "AddNewContactToOutlook", "AddNewContactToCMS" }, f.Values("Action"));
+                Assert.Equal("Bayside Bikes", f.Values("Organization")[2]);
                 Assert.Equal(new[] { "2", "2", "1", "1", "1" }, new[] { "TotalOutlook", "TotalCMS", "OutlookOnly", "CMSOnly", "InSync" }.Select(t => f.Values(t).Single()));
             }
         }
@@ -94,14 +95,21 @@ namespace DrameVia.Tests
         [Theory, InlineData(true), InlineData(false)]
         public void SyncExplicitContacts_AllToSysproSendsANamedOutlookContactToTheErp(bool UseMapi)
         {
-            using (Fixture f = new Fixture(Anna))
+            using (Fixture f = new Fixture(Anna, "<ArCustomer Customer='000020' Name='Smith &amp; Sons'/>"))
             {
                 string carla = f.Outlook("Carla Diaz", "Email1Address=carla@bayside.example");
+                // The back-end the settings choose, not the one an earlier call left.
+                Helper.UseMAPI = !UseMapi;
                 f.Run("SyncExplicitContacts", UseMapi, "<SyncItems><Item><FullName>Carla Diaz</FullName><Email>carla@bayside.example</Email>"
-                    + "<Organizations>Bayside Bikes</Organizations><Values><Action>3</Action></Values></Item></SyncItems>");
+                    + "<Organizations>Bayside Bikes;Smith &amp; Sons</Organizations><Values><Action>3</Action></Values></Item></SyncItems>", "IncludeDebug=true");
+                string log = File.ReadAllText(Helper.LogDetails.LogFilePath);
+                File.Delete(Helper.LogDetails.LogFilePath);
+                Assert.Contains(UseMapi ? "OutlookContacts.LinkContactToSYSPROMapi" : "OutlookContacts2010.LinkContactToSYSPRO", log);
                 XElement added = f.ErpContacts()["Carla Diaz"];
                 string id = Guid.Parse(added.Element("ContactId").Value).ToString();
-                Assert.Equal(new[] { id, "Carla Diaz", "AllToSYSPRO", "0" }, new[] { "ContactId", "FullName", "SyncAction", "ErrorCode" }.Select(t => f.Values(t).Single()));
+                Assert.Equal(new[] { id, "Carla Diaz", "Bayside Bikes;Smith & Sons", "AllToSYSPRO", "0" },
+                    new[] { "ContactId", "FullName", "Organizations", "SyncAction", "ErrorCode" }.Select(t => f.Values(t).Single()));
+                Assert.Equal(new[] { "000010", "000020" }, added.Element("Organizations").Elements().Select(o => o.Element("OrganizationCode").Value));
                 Assert.Equal("carla@bayside.example", added.Element("EmailList").Elements().Single(e => e.Element("EmailType").Value == "1").Element("Email").Value);
                 Assert.Equal("SYSPROContactId: " + id, Fixture.Item(carla)["User3"]);
             }
@@ -112,14 +120,26 @@ namespace DrameVia.Tests
         {
             using (Fixture f = new Fixture(Anna))
             {
-                f.Outlook("Anna Berg", Fixture.Link(1), Fixture.User4, "JobTitle=Head Buyer");
-                f.Run("CreateContactsCompareList", UseMapi, "<Contact><ContactId>" + Fixture.Id(1) + "</ContactId><FullName>Anna Berg</FullName></Contact>");
+                f.Outlook("Anna Berg", Fixture.Link(1), Fixture.User4, "JobTitle=Head Buyer", "Birthday=1980-04-03");
+                // West of UTC, where a local date taken for UTC falls on the day before.
+                Environment.SetEnvironmentVariable("TZ", "America/New_York");
+                TimeZoneInfo.ClearCachedData();
+                try
+                {
+                    f.Run("CreateContactsCompareList", UseMapi, "<Contact><ContactId>" + Fixture.Id(1) + "</ContactId><FullName>Anna Berg</FullName></Contact>");
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("TZ", null);
+                    TimeZoneInfo.ClearCachedData();
+                }
                 string[] list = File.ReadAllLines(f.ListFile);
                 int outlook = Array.IndexOf(list, "OutlookContact");
                 Assert.Equal(2, Array.IndexOf(list, "SYSPROContact"));
                 Assert.True(outlook > 2);
                 Assert.Contains("JobTitle".PadRight(40) + "Buyer", list.Take(outlook));
                 Assert.Contains("JobTitle".PadRight(40) + "Head Buyer", list.Skip(outlook));
+                Assert.Contains("DateOfBirth".PadRight(40) + "1980-04-03", list.Skip(outlook));
                 Assert.Equal(2, list.Count(l => l == "FullName".PadRight(40) + "Anna Berg"));
             }
         }

@@ -103,6 +103,10 @@ namespace DrameVia.Tests
         [InlineData("<Item><ContactId>00000000-0000-0000-0000-000000000009</ContactId><Values><Action>2</Action></Values></Item>", "2")]
         [InlineData("<Item><FullName>Gus Hill</FullName><Values><Action>3</Action></Values></Item>", "4")]
         [InlineData("<Item><FullName>Gus Hill</FullName><Values><Action>5</Action></Values></Item>", "4")]
+        [InlineData("<Item><FullName>Zoe Park</FullName><Values><Action>3</Action></Values></Item>", "2")]
+        [InlineData("<Item><ContactId>00000000-0000-0000-0000-000000000001</ContactId><Values><Action>0</Action></Values></Item>", "2")]
+        [InlineData("<Item><ContactId>00000000-0000-0000-0000-000000000001</ContactId><Values><Action>1</Action><JobTitle>Chief</JobTitle></Values></Item>", "2")]
+        [InlineData("<Item><ContactId>00000000-0000-0000-0000-000000000001</ContactId><Values><Action>2</Action></Values></Item>", "1")]
         public void SyncExplicitContacts_WritesTheErrorCodeOfAnItemItCannotSync(string Item, string Code)
         {
             using (Fixture f = new Fixture(Fixture.ErpContact(1, "Anna", "Berg")))
@@ -111,6 +115,33 @@ namespace DrameVia.Tests
                 f.Run("SyncExplicitContacts", true, "<SyncItems>" + Item + "</SyncItems>");
                 Assert.Equal(new[] { Code }, f.Values("ErrorCode"));
                 Assert.Equal(new[] { "Anna Berg" }, f.ErpContacts().Keys);
+            }
+        }
+
+        [Theory, InlineData(true), InlineData(false)]
+        public void SyncAll_ToTheErpOnly_LinksTheOneOutlookContactOfTheNameAndUpdatesTheErp(bool UseMapi)
+        {
+            using (Fixture f = new Fixture(Fixture.ErpContact(4, "Dan", "Moss")))
+            {
+                string dan = f.Outlook("Dan Moss", "JobTitle=Chief");
+                f.Run("SyncAll", UseMapi, "", "SyncToOutlook=2");
+                Assert.Equal("SYSPROContactId: " + Fixture.Id(4), Fixture.Item(dan)["User3"]);
+                Assert.Equal("Chief", f.ErpContacts()["Dan Moss"].Element("OrganizationInfo").Element("JobTitle").Value);
+                Assert.Equal(new[] { "1", "0" }, new[] { "OWWithOutlook", "RequiringResolve" }.Select(t => f.Values(t).Single()));
+            }
+        }
+
+        // With no ContactsFolder node every folder is synced, and a new contact goes to the default folder once.
+        [Theory, InlineData(true, 1), InlineData(false, 1), InlineData(true, 2), InlineData(false, 2)]
+        public void SyncAll_AllFolders_AddsANewContactOnlyToTheDefaultFolder(bool UseMapi, int SyncDuplicates)
+        {
+            using (Fixture f = new Fixture(Fixture.ErpContact(1, "Anna", "Berg"), Fixture.ErpContact(2, "Ben", "Okafor")))
+            {
+                f.OutlookIn("Clients", "Ben Okafor", Fixture.Link(2), Fixture.User4);
+                f.Run("SyncAll", UseMapi, "", "ContactsFolder", "SyncDuplicates=" + SyncDuplicates);
+                Assert.Equal(new[] { "Anna Berg" }, f.Items().Keys);
+                Assert.Equal(new[] { "Ben Okafor" }, f.Items("Clients").Keys);
+                Assert.Equal("1", f.Values("AddedToOutlook").Single());
             }
         }
 

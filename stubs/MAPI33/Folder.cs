@@ -147,7 +147,8 @@ namespace MAPI33
 
     /// <summary>
     /// Rows are read from the store when the table is made and again on each Restrict, which
-    /// also goes back to the first row. QueryRows reads on from the current row.
+    /// also goes back to the first row. QueryRows reads on from the current row; it yields null
+    /// when no row is left.
     /// </summary>
     public class MAPITable : IMAPITable
     {
@@ -190,7 +191,7 @@ namespace MAPI33
         public Error QueryRows(int count, FLAGS flags, out Value[,] result)
         {
             int taken = Math.Max(0, Math.Min(count, rows.Count - position));
-            result = new Value[taken, columns.Length];
+            result = taken == 0 ? null : new Value[taken, columns.Length];
             for (int row = 0; row < taken; row++)
             {
                 for (int column = 0; column < columns.Length; column++)

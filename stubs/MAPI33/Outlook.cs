@@ -170,7 +170,7 @@ namespace MAPI33.Helpers.Outlook
             }
             else if (string.IsNullOrEmpty(name.LastName))
             {
-                fullName = name.Title + " " + name.FirstName + " " + name.MiddleName + name.NameSuffix;
+                fullName = name.Title + " " + name.FirstName + " " + name.MiddleName + " " + name.NameSuffix;
             }
             else if (string.IsNullOrEmpty(name.FirstName))
             {

@@ -1,6 +1,7 @@
 // Stand-in for Outlook's ContactItem (Microsoft.Office.Interop.Outlook): one contact file of
 // OutlookStore, each property kept under its own name there, so the MAPI33 stand-in reads the same
-// data. Text never set reads as null, a date never set as DateTime.MinValue.
+// data. Text never set reads as null, a date never set as DateTime.MinValue; a date reads as the
+// local time with DateTimeKind.Unspecified, as a COM date arrives.
 using System;
 using System.Globalization;
 using System.IO;
@@ -46,7 +47,7 @@ namespace Microsoft.Office.Interop.Outlook
             get
             {
                 string text = item["LastModificationTime"];
-                return text == null ? DateTime.MinValue : DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind).ToLocalTime();
+                return text == null ? DateTime.MinValue : DateTime.SpecifyKind(DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind).ToLocalTime(), DateTimeKind.Unspecified);
             }
         }
 
@@ -58,7 +59,7 @@ namespace Microsoft.Office.Interop.Outlook
             get
             {
                 string text = item["Birthday"];
-                return text == null ? DateTime.MinValue : DateTime.SpecifyKind(DateTime.ParseExact(text, "yyyy-MM-dd", CultureInfo.InvariantCulture), DateTimeKind.Local);
+                return text == null ? DateTime.MinValue : DateTime.ParseExact(text, "yyyy-MM-dd", CultureInfo.InvariantCulture);
             }
             set { item["Birthday"] = value == DateTime.MinValue ? null : value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture); }
         }

@@ -193,7 +193,7 @@ namespace Microsoft.Office.Interop.Outlook
                         throw new ArgumentException("Unterminated value in the filter: " + Filter);
                     }
                     char c = Filter[pos++];
-                    if ((c == '\'' || c == '"') && pos < Filter.Length && Filter[pos] == c)
+                    if (c == '\'' && pos < Filter.Length && Filter[pos] == c)
                     {
                         pos++;
                     }
