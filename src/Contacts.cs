@@ -476,15 +476,15 @@ namespace DrameVia
 							errorCode = "8";
 							if (!string.IsNullOrEmpty(contactId))
 							{
-								List<Contact> selectedContacts2 = syspro.GetSelectedContacts(null, null, contactId);
-								if (selectedContacts2.Count == 0)
+								List<Contact> selectedContacts = syspro.GetSelectedContacts(null, null, contactId);
+								if (selectedContacts.Count == 0)
 								{
 									errorCode = "2";
 								}
 								else
 								{
-									Contact contactExplicit2 = outlookContacts.GetContactExplicit(contactId, fullName, email, contactsFolder);
-									if (contactExplicit2 == null)
+									Contact contactExplicit = outlookContacts.GetContactExplicit(contactId, fullName, email, contactsFolder);
+									if (contactExplicit == null)
 									{
 										errorCode = "2";
 									}
@@ -494,15 +494,15 @@ namespace DrameVia
 										{
 											if (valueNode.Name != "Action")
 											{
-												string propertyValue = contactExplicit2.GetNamedProperty(valueNode.Name);
+												string propertyValue = contactExplicit.GetNamedProperty(valueNode.Name);
 												if (!string.IsNullOrEmpty(valueNode.InnerText))
 												{
 													propertyValue = valueNode.InnerText;
 												}
-												selectedContacts2[0].SetNamedProperty(valueNode.Name, propertyValue);
+												selectedContacts[0].SetNamedProperty(valueNode.Name, propertyValue);
 											}
 										}
-										syspro.UpdateSYSPROContact(selectedContacts2[0]);
+										syspro.UpdateSYSPROContact(selectedContacts[0]);
 										errorCode = "0";
 									}
 								}
@@ -585,8 +585,7 @@ namespace DrameVia
 					{
 					    string organizationsText = string.Empty;
 					    organizationsText = Helper.MergeListToString(selectedContact.Organizations);
-						string successCode = "0";
-						this.WriteSyncExplicitResult(streamWriter, selectedContact.ContactId.ToString(), selectedContact.FullName, selectedContact.Workemail, Contacts.SyncAction.AllToOutlook.ToString(), organizationsText, successCode);
+						this.WriteSyncExplicitResult(streamWriter, selectedContact.ContactId.ToString(), selectedContact.FullName, selectedContact.Workemail, Contacts.SyncAction.AllToOutlook.ToString(), organizationsText, "0");
 					}
 				}
 				Helper.LogDetails.LogMessage("SyncExplicitContacts -  Sync List Outlook Processed");
@@ -596,8 +595,7 @@ namespace DrameVia
 					outlookContacts.AddNewContact(newContact, contactsFolder);
 					string organizationsText = string.Empty;
 					organizationsText = Helper.MergeListToString(newContact.Organizations);
-					string successCode = "0";
-					this.WriteSyncExplicitResult(streamWriter, newContact.ContactId.ToString(), newContact.FullName, newContact.Workemail, Contacts.SyncAction.NewOutlook.ToString(), organizationsText, successCode);
+					this.WriteSyncExplicitResult(streamWriter, newContact.ContactId.ToString(), newContact.FullName, newContact.Workemail, Contacts.SyncAction.NewOutlook.ToString(), organizationsText, "0");
 				}
 				Helper.LogDetails.LogMessage("SyncExplicitContacts -  Add New To Outlook Processed");
 				Helper.LogDetails.LogMessage("SyncExplicitContacts -  Processing Sync List Add New To SYSPRO");
@@ -1035,15 +1033,14 @@ namespace DrameVia
 					        break;
 					    case ContactLinkedStatus.OutOfSynch:
 						{
-							Contacts.SyncLinked syncLinked = SyncLinked;
-							if (syncLinked == Contacts.SyncLinked.OutlookToOverwriteCMS)
+							if (SyncLinked == Contacts.SyncLinked.OutlookToOverwriteCMS)
 							{
 								if (Contacts.SyncToCms.AllowSyncAll == SyncToCms && Contacts.SyncToCmsAllowChg.Allow == SyncToCmsAllowChg)
 								{
 									action = ContactAction.SyncToCMS;
 								}
 							}
-							else if (syncLinked == Contacts.SyncLinked.CMSToOverwriteOutlook && (Contacts.SYSPROToOutlook.AllowSyncAll == SYSPROToOutlook || Contacts.SYSPROToOutlook.UseOrgList == SYSPROToOutlook))
+							else if (SyncLinked == Contacts.SyncLinked.CMSToOverwriteOutlook && (Contacts.SYSPROToOutlook.AllowSyncAll == SYSPROToOutlook || Contacts.SYSPROToOutlook.UseOrgList == SYSPROToOutlook))
 							{
 								action = ContactAction.SyncToOutlook;
 							}
@@ -1416,7 +1413,7 @@ namespace DrameVia
 						{
 							foreach (Contact duplicateContact in duplicateContacts)
 							{
-                                WriteContactToFile(duplicateContact, writer, "Duplicate", (string)null);
+                                WriteContactToFile(duplicateContact, writer, "Duplicate", null);
                             }
 						}
 						break;
