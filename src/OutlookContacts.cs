@@ -2203,41 +2203,12 @@ namespace DrameVia
                 contactsCommon.Addresses.HomeAddress.PostalCode = NewContact.HomePhysicalAddressZip;
 
                 //Telephone Numbers
-                var tempVar = ConvertTelephoneNumberOutlook(contactsCommon.Phones.BusinessPhoneNumber, NewContact.Workphonenumber);
-                contactsCommon.Phones.BusinessPhoneNumber.LocalNumber = tempVar.LocalNumber;
-                contactsCommon.Phones.BusinessPhoneNumber.CityCode = tempVar.CityCode;
-                contactsCommon.Phones.BusinessPhoneNumber.CountryCode = tempVar.CountryCode;
-                contactsCommon.Phones.BusinessPhoneNumber.Extension = tempVar.Extension;
-
-                var tempVar2 = ConvertTelephoneNumberOutlook(contactsCommon.Phones.BusinessFaxNumber, NewContact.Workfaxnumber);
-                contactsCommon.Phones.BusinessFaxNumber.LocalNumber = tempVar2.LocalNumber;
-                contactsCommon.Phones.BusinessFaxNumber.CityCode = tempVar2.CityCode;
-                contactsCommon.Phones.BusinessFaxNumber.CountryCode = tempVar2.CountryCode;
-                contactsCommon.Phones.BusinessFaxNumber.Extension = tempVar2.Extension;
-
-                var tempVar3 = ConvertTelephoneNumberOutlook(contactsCommon.Phones.MobilePhoneNumber, NewContact.Mobilecell);
-                contactsCommon.Phones.MobilePhoneNumber.LocalNumber = tempVar3.LocalNumber;
-                contactsCommon.Phones.MobilePhoneNumber.CityCode = tempVar3.CityCode;
-                contactsCommon.Phones.MobilePhoneNumber.CountryCode = tempVar3.CountryCode;
-                contactsCommon.Phones.MobilePhoneNumber.Extension = tempVar3.Extension;
-
-                var tempVar4 = ConvertTelephoneNumberOutlook(contactsCommon.Phones.AssistantPhoneNumber, NewContact.Assistantsphonenumber);
-                contactsCommon.Phones.AssistantPhoneNumber.LocalNumber = tempVar4.LocalNumber;
-                contactsCommon.Phones.AssistantPhoneNumber.CityCode = tempVar4.CityCode;
-                contactsCommon.Phones.AssistantPhoneNumber.CountryCode = tempVar4.CountryCode;
-                contactsCommon.Phones.AssistantPhoneNumber.Extension = tempVar4.Extension;
-
-                var tempVar5 = ConvertTelephoneNumberOutlook(contactsCommon.Phones.OtherPhoneNumber, NewContact.Partnersphonenumber);
-                contactsCommon.Phones.OtherPhoneNumber.LocalNumber = tempVar5.LocalNumber;
-                contactsCommon.Phones.OtherPhoneNumber.CityCode = tempVar5.CityCode;
-                contactsCommon.Phones.OtherPhoneNumber.CountryCode = tempVar5.CountryCode;
-                contactsCommon.Phones.OtherPhoneNumber.Extension = tempVar5.Extension;
-
-                var tempVar6 = ConvertTelephoneNumberOutlook(contactsCommon.Phones.HomePhoneNumber, NewContact.Homephonenumber);
-                contactsCommon.Phones.HomePhoneNumber.LocalNumber = tempVar6.LocalNumber;
-                contactsCommon.Phones.HomePhoneNumber.CityCode = tempVar6.CityCode;
-                contactsCommon.Phones.HomePhoneNumber.CountryCode = tempVar6.CountryCode;
-                contactsCommon.Phones.HomePhoneNumber.Extension = tempVar6.Extension;
+                ConvertTelephoneNumberOutlook(contactsCommon.Phones.BusinessPhoneNumber, NewContact.Workphonenumber);
+                ConvertTelephoneNumberOutlook(contactsCommon.Phones.BusinessFaxNumber, NewContact.Workfaxnumber);
+                ConvertTelephoneNumberOutlook(contactsCommon.Phones.MobilePhoneNumber, NewContact.Mobilecell);
+                ConvertTelephoneNumberOutlook(contactsCommon.Phones.AssistantPhoneNumber, NewContact.Assistantsphonenumber);
+                ConvertTelephoneNumberOutlook(contactsCommon.Phones.OtherPhoneNumber, NewContact.Partnersphonenumber);
+                ConvertTelephoneNumberOutlook(contactsCommon.Phones.HomePhoneNumber, NewContact.Homephonenumber);
                 contactsCommon.ElectronicAddresses.Email1Address.DisplayName = NewContact.Workemail;
                 contactsCommon.ElectronicAddresses.BusinessHomePage = NewContact.Website;
 
