@@ -831,8 +831,7 @@ namespace DrameVia
             Outlook.ContactItem contItem = null;
             try
             {
-                const Outlook.OlItemType olContactItem = Outlook.OlItemType.olContactItem;
-                contItem = (Outlook.ContactItem)folderIn.Items.Add(olContactItem);
+                contItem = (Outlook.ContactItem)folderIn.Items.Add(Outlook.OlItemType.olContactItem);
                 this.UpdateOutlookContact(NewContact, ref contItem);
                 contItem.Save();
                 Helper.ContactsAddedToOutlook += 1;
